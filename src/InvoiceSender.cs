@@ -120,9 +120,9 @@ namespace Galrora.Hub.Interop
                     int lenMagiccode = Encoding.UTF8.GetByteCount("@825L3:)");
                     int res = memcmp(bytesFile, Encoding.UTF8.GetBytes("@825L3:)"), lenMagiccode);
                     // The file is decrypted when the caller says it is encrypted or when it starts
-                    // with the marker. The marker's byte length is skipped before decrypting.
+                    // with the marker. The marker, when present, is skipped before decrypting.
                     if (isFileCrypted != 0 || res == 0) {
-                        bytesFile = DecryptFile(bytesFile.Skip(lenMagiccode).ToArray());
+                        bytesFile = DecryptFile(bytesFile.Skip(res == 0 ? lenMagiccode : 0).ToArray());
                     }
 
                     // The attachment is only looked at once the main file exists. A missing
@@ -134,7 +134,7 @@ namespace Galrora.Hub.Interop
                         // This follows the same rule as the main file, with the attachment's own
                         // flag and marker check.
                         if (isAttachCrypted != 0 || res == 0) {
-                            bytesAttachement = DecryptFile(bytesAttachement.Skip(lenMagiccode).ToArray());
+                            bytesAttachement = DecryptFile(bytesAttachement.Skip(res == 0 ? lenMagiccode : 0).ToArray());
                         }
                     }
 

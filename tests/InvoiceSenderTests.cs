@@ -86,14 +86,16 @@ public class InvoiceSenderTests : IDisposable
     }
 
     [Fact]
-    public void UploadInvoiceFile_DecryptsAMarkedFile_AndAFlaggedAttachmentFromItsNinthByte()
+    public void UploadInvoiceFile_DecryptsAMarkedFile_AndFlaggedFilesWithoutTheMarkerWhole()
     {
         SignIn();
         string invoice = Write("crypted.xml", "@825L3:)" + Encrypted("<Fattura>è</Fattura>"));
-        string attachment = Write("note.txt", "12345678" + Encrypted("note"));
+        string attachment = Write("note.txt", Encrypted("note"));
         var result = UploadFile(invoice, "", attachment, 1);
         Assert.Equal("<Fattura>è</Fattura>", Encoding.UTF8.GetString(InHub("production", result.HubId, "crypted.xml")));
         Assert.Equal("note", Encoding.UTF8.GetString(InHub("production", result.HubId, "note.txt")));
+        var flagged = _sender.UploadInvoiceFile("S", "T", "R", Date, "1", Write("flagged.xml", Encrypted("<Fattura/>")), "", 1, null, 0);
+        Assert.Equal("<Fattura/>", Encoding.UTF8.GetString(InHub("production", flagged.HubId, "flagged.xml")));
     }
 
     [Fact]
